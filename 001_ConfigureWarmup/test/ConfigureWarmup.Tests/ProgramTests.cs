@@ -1,12 +1,24 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace ConfigureWarmup.Tests
 {
     public class ProgramTests
     {
+        // the sample on a free port, for the IIS stand-in to serve
+        private static string OnFreePort(string config)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return config.Replace("*:8080:", String.Format("*:{0}:", port));
+        }
+
         private static int Count(string text, string part)
         {
             return text.Split(part).Length - 1;
@@ -134,6 +146,38 @@ namespace ConfigureWarmup.Tests
                 Assert.Contains("Attach a debugger to the process, and press Enter to continue", p.StandardOutput.ReadToEnd());
                 p.WaitForExit();
                 Assert.Equal(2, p.ExitCode);
+            }
+        }
+    
+        [Fact]
+        public void TestWarmupRecyclesAndGradesEachApplication()
+        {
+            using (var sample = new Sample(OnFreePort))
+            {
+                sample.StartIis();
+                var (code, output) = sample.Run("Default Web Site", "/testWarmup");
+                Assert.Equal(0, code);
+                Assert.Contains("Testing application: /, with urls: /" + Environment.NewLine, output);
+                Assert.Contains("Recycled application pool: AppPool", output);
+                Assert.Contains("RESULT for application: /APP", output);
+                Assert.Equal(2, Count(output, "GRADE: "));
+
+                (code, output) = sample.Run("Default Web Site/app", "/testWarmup:/app/health");
+                Assert.Contains("Testing application: /app, with urls: /app/health", output);
+                Assert.Equal(1, Count(output, "GRADE: "));
+            }
+        }
+
+        [Fact]
+        public void TestWarmupFailsForAPoolThatIsNotStarted()
+        {
+            using (var sample = new Sample(s => OnFreePort(s).Replace("<add name=\"AppPool\" />", "<add name=\"AppPool\" autoStart=\"false\" />")))
+            {
+                sample.StartIis();
+                var (code, output) = sample.Run("Default Web Site/app", "/testWarmup");
+                Assert.Equal(0, code);
+                Assert.Contains("WARMUP TEST FAILED failed for application:/app.", output);
+                Assert.Contains("ProtocolError - ServiceUnavailable", output);
             }
         }
     }
