@@ -483,6 +483,12 @@ namespace Microsoft.Web.Administration
         {
             get { return Boolean.Parse(GetText("disallowOverlappingRotation", "false")); }
         }
+
+        public bool DisallowRotationOnConfigChange
+        {
+            get { return Boolean.Parse(GetText("disallowRotationOnConfigChange", "false")); }
+            set { SetAttributeValue("disallowRotationOnConfigChange", value); }
+        }
     }
 
     /// <summary>

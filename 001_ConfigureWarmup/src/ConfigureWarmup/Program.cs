@@ -41,7 +41,7 @@ namespace ConfigureWarmup
 
         /strict:false|true            If true, any warning encountered during configuration aborts the process.   
 
-        /preview:false|true           If true, will not save the changes when configuring warmup, just show them.   
+        /save:false|true              If true, will save the changes when configuring warmup. Otherwise, will just show them.   
 
     **TROUBLESHOOTING**
 
@@ -210,21 +210,27 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
 
                 if (didChange)
                 {
-                    if (SaveChanges)
-                    {
-                        mgr.CommitChanges();
-
-                        Log("SAVED CHANGES! Set /save:false to only show changes, but do not commit.", logToConsole: true);
-                    }
-                    else
-                    {
-                        Warn("DID NOT SAVE CHANGES! Set /save:true to commit warmup changes.");
-                    }
+                    CommitChanges(mgr);
                 }
                 else
                 {
                     Log("NO CHANGES TO MAKE, already configured correctly! HINT: Try /testWarmup to make sure warmup is working well.");
                 }
+            }
+        }
+
+        // Commit the changes with /save:true, otherwise only show them
+        private static void CommitChanges(ServerManager mgr)
+        {
+            if (SaveChanges)
+            {
+                mgr.CommitChanges();
+
+                Log("SAVED CHANGES! Set /save:false to only show changes, but do not commit.", logToConsole: true);
+            }
+            else
+            {
+                Warn("DID NOT SAVE CHANGES! Set /save:true to commit warmup changes.");
             }
         }
 
@@ -292,7 +298,7 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
                     if (!existingInitPages.TryGetValue(warmupUrl, out existingUrl))
                     {
                         var newInitPage = initializationCollection.CreateElement();
-                        newInitPage.SetAttributeValue("initializationPage", warmupUrl);
+                        newInitPage.SetAttributeValue("initializationPage", warmupUrl.Substring(app.Path.TrimEnd('/').Length));
                         initializationCollection.Add(newInitPage);
                         changed = true;
                         Log(String.Format("Added application:{0} applicationInitialization initializationPage:{1}.", app.Path, warmupUrl));
@@ -331,7 +337,7 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
 
             if (!pool.AutoStart)
             {
-                Warn(String.Format("Warning: application pool:{0} AutoStart={1}. Please set AutoStart to true to make sure it is started when IIS services start.", pool.Name, pool.State));
+                Warn(String.Format("Warning: application pool:{0} AutoStart={1}. Please set AutoStart to true to make sure it is started when IIS services start.", pool.Name, pool.AutoStart));
             }
 
             if (pool.Recycling.DisallowOverlappingRotation)
@@ -364,9 +370,35 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
             return changed;
         }
 
+        // Allow or disallow recycling on configuration changes for the application pools of a website
         private static void EnableConfigurationChanges(string websiteName, bool v)
         {
-            throw new NotSupportedException("This function is not yet implemented");
+            using (ServerManager mgr = new ServerManager())
+            {
+                bool didChange = false;
+
+                var site = mgr.Sites.SingleOrDefault(s => String.Equals(websiteName, s.Name));
+                if (site == null)
+                {
+                    throw new ArgumentException("Website not found: " + websiteName);
+                }
+
+                var poolNames = site.Applications.Select(app => app.ApplicationPoolName).ToList();
+                foreach (var pool in mgr.ApplicationPools.Where(ap => poolNames.Contains(ap.Name, StringComparer.OrdinalIgnoreCase)))
+                {
+                    if (pool.Recycling.DisallowRotationOnConfigChange != !v)
+                    {
+                        pool.Recycling.DisallowRotationOnConfigChange = !v;
+                        Log(String.Format("Set application pool:{0} recycling.disallowRotationOnConfigChange={1}.", pool.Name, !v ? "true" : "false"));
+                        didChange = true;
+                    }
+                }
+
+                if (didChange)
+                {
+                    CommitChanges(mgr);
+                }
+            }
         }
 
         private static void TestWarmup(string websiteName, string[] applications = null, string[] warmupUrls = null)

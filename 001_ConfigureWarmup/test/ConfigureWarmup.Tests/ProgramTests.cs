@@ -31,7 +31,7 @@ namespace ConfigureWarmup.Tests
             {
                 var (code, output) = sample.Run();
                 Assert.Equal(1, code);
-                Assert.Contains("**USAGE**", output);
+                Assert.Contains("/save:false|true", output);
             }
         }
 
@@ -75,10 +75,15 @@ namespace ConfigureWarmup.Tests
                 Assert.Contains("Skipped application: / because it's not in the explicit applications list", output);
                 Assert.DoesNotContain("DefaultAppPool", output);
                 Assert.Contains("Added application:/app applicationInitialization initializationPage:/app/warmup.", output);
+                // pages are relative to their application
+                Assert.Contains("<add initializationPage=\"/warmup\" />", sample.Config);
+
+                (code, output) = sample.Run("Default Web Site/app", "/install:false", "/save:true", "/warmupUrls:/app/warmup");
+                Assert.Contains("NO CHANGES TO MAKE", output);
 
                 (code, output) = sample.Run("Default Web Site/app", "/install:false", "/save:true", "/warmupUrls:clear,/app/ready");
                 Assert.Contains("Added application:/app applicationInitialization initializationPage:/app/ready.", output);
-                Assert.Contains("Removed application:/app applicationInitialization initializationPage:", output);
+                Assert.Contains("Removed application:/app applicationInitialization initializationPage:/app/warmup.", output);
                 Assert.Equal(1, Count(sample.Config, "initializationPage="));
             }
         }
@@ -122,7 +127,7 @@ namespace ConfigureWarmup.Tests
             {
                 var (code, output) = sample.Run("Default Web Site/app", "/install:false");
                 Assert.Equal(0, code);
-                Assert.Contains("Warning: application pool:AppPool AutoStart=", output);
+                Assert.Contains("Warning: application pool:AppPool AutoStart=False.", output);
                 Assert.Contains("Application pool:AppPool processModel.idleTimeoutAction=Suspend.", output);
                 Assert.DoesNotContain("idleTimeout=00:00:00", output);
 
@@ -132,6 +137,21 @@ namespace ConfigureWarmup.Tests
                 (code, output) = sample.Run("Default Web Site", "/install:false");
                 Assert.Equal(2, code);
                 Assert.Contains("Failed: Warning: application pool:DefaultAppPool DisallowOverlappingRotation=true.", output);
+            }
+        }
+
+        [Fact]
+        public void TurnOffConfigChangeSetsAndClearsDisallowRotationOnConfigChange()
+        {
+            using (var sample = new Sample())
+            {
+                var (code, output) = sample.Run("Default Web Site", "/install:false", "/save:true", "/turnOffConfigChangeDangerous:true");
+                Assert.Equal(0, code);
+                Assert.Contains("Set application pool:AppPool recycling.disallowRotationOnConfigChange=true.", output);
+                Assert.Equal(2, Count(sample.Config, "disallowRotationOnConfigChange=\"true\""));
+
+                (code, output) = sample.Run("Default Web Site", "/install:false", "/save:true", "/turnOffConfigChangeDangerous:false");
+                Assert.Equal(2, Count(sample.Config, "disallowRotationOnConfigChange=\"false\""));
             }
         }
 
