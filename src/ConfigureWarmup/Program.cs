@@ -263,8 +263,8 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
                 Log(String.Format("Set application:{0} applicationInitialization.skipManagedModules=false.", app.Path));
             }
 
-            var doAppInitateAfterRestart = ((ConfigurationElement)appInitConfig).GetAttribute("doAppInitAfterRestart");
-            if (doAppInitateAfterRestart == null || !Object.Equals(true, doAppInitateAfterRestart.Value))
+            var doAppInitAfterRestart = ((ConfigurationElement)appInitConfig).GetAttribute("doAppInitAfterRestart");
+            if (doAppInitAfterRestart == null || !Object.Equals(true, doAppInitAfterRestart.Value))
             {
                 ((ConfigurationElement)appInitConfig).SetAttributeValue("doAppInitAfterRestart", true);
                 changed = true;
@@ -371,7 +371,7 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
         }
 
         // Allow or disallow recycling on configuration changes for the application pools of a website
-        private static void EnableConfigurationChanges(string websiteName, bool v)
+        private static void EnableConfigurationChanges(string websiteName, bool enable)
         {
             using (ServerManager mgr = new ServerManager())
             {
@@ -386,10 +386,10 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
                 var poolNames = site.Applications.Select(app => app.ApplicationPoolName).ToList();
                 foreach (var pool in mgr.ApplicationPools.Where(ap => poolNames.Contains(ap.Name, StringComparer.OrdinalIgnoreCase)))
                 {
-                    if (pool.Recycling.DisallowRotationOnConfigChange != !v)
+                    if (pool.Recycling.DisallowRotationOnConfigChange != !enable)
                     {
-                        pool.Recycling.DisallowRotationOnConfigChange = !v;
-                        Log(String.Format("Set application pool:{0} recycling.disallowRotationOnConfigChange={1}.", pool.Name, !v ? "true" : "false"));
+                        pool.Recycling.DisallowRotationOnConfigChange = !enable;
+                        Log(String.Format("Set application pool:{0} recycling.disallowRotationOnConfigChange={1}.", pool.Name, !enable ? "true" : "false"));
                         didChange = true;
                     }
                 }
@@ -490,9 +490,9 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
 
                                 var postWorkerProcesses = rePool.WorkerProcesses.ToList();
                                 // Figure out process instance names
-                                var pIds = category.GetInstanceNames();
+                                var instanceNames = category.GetInstanceNames();
                                 Dictionary<string, PerformanceCounter> counters = new Dictionary<string, PerformanceCounter>();
-                                foreach (String p in pIds)
+                                foreach (String p in instanceNames)
                                 {
                                     PerformanceCounter counter = new PerformanceCounter(category.CategoryName, "Total HTTP Requests Served", p, true);
                                     counters.Add(p, counter);
@@ -838,8 +838,8 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
                 {
                     // continue downtime counter from last downtime if was already down last successful request. also, do account for any time 
                     // since last succeessful request if we haven't been up since then.
-                    long downtimeDs = (stats.LastDowntimeSnapshot.HasValue ? (long) now.Subtract(stats.LastDowntimeSnapshot.Value).TotalMilliseconds : (long) now.Subtract(stats.LastRequestMade).TotalMilliseconds);
-                    stats.TotalDowntimeMs += downtimeDs;
+                    long downtimeMs = (stats.LastDowntimeSnapshot.HasValue ? (long) now.Subtract(stats.LastDowntimeSnapshot.Value).TotalMilliseconds : (long) now.Subtract(stats.LastRequestMade).TotalMilliseconds);
+                    stats.TotalDowntimeMs += downtimeMs;
                     stats.LastDowntimeSnapshot = now;
                 }
             }
