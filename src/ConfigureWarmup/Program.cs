@@ -169,7 +169,7 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
                     throw new ArgumentException("Website not found: " + websiteName);
                 }
 
-                var appInitModule = ((ConfigurationElement)config.GetSection("system.webServer/globalModules")).GetCollection().Where(e => String.Equals((e.GetAttribute("name").Value as string), "ApplicationInitializationModule", StringComparison.OrdinalIgnoreCase)).SingleOrDefault();
+                var appInitModule = config.GetSection("system.webServer/globalModules").GetCollection().Where(e => String.Equals((e.GetAttribute("name").Value as string), "ApplicationInitializationModule", StringComparison.OrdinalIgnoreCase)).SingleOrDefault();
                 if (appInitModule == null) {
                     // need to install the module
                     if (allowInstall ==  InstallModuleMode.Reinstall)
@@ -247,32 +247,32 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
             // must change pool configurations to make sure that warmup happens
             changed |= ConfigureWarmup(mgr, pool);
 
-            if (!Object.Equals(true, ((ConfigurationElement)app).GetAttribute("preloadEnabled").Value))
+            if (!Object.Equals(true, app.GetAttribute("preloadEnabled").Value))
             {
-                ((ConfigurationElement)app).SetAttributeValue("preloadEnabled", true);
+                app.SetAttributeValue("preloadEnabled", true);
                 changed = true;
                 Log(String.Format("Set application:{0} preloadEnabled=true.", app.Path));
             }
 
-            var appInitConfig = (app.GetWebConfiguration().GetSection("system.webServer/applicationInitialization") as ConfigurationSection);
-            var skipManagedModules = ((ConfigurationElement)appInitConfig).GetAttribute("skipManagedModules");
+            var appInitConfig = app.GetWebConfiguration().GetSection("system.webServer/applicationInitialization");
+            var skipManagedModules = appInitConfig.GetAttribute("skipManagedModules");
             if (skipManagedModules == null || !Object.Equals(false, skipManagedModules.Value))
             {
-                ((ConfigurationElement)appInitConfig).SetAttributeValue("skipManagedModules", false);
+                appInitConfig.SetAttributeValue("skipManagedModules", false);
                 changed = true;
                 Log(String.Format("Set application:{0} applicationInitialization.skipManagedModules=false.", app.Path));
             }
 
-            var doAppInitAfterRestart = ((ConfigurationElement)appInitConfig).GetAttribute("doAppInitAfterRestart");
+            var doAppInitAfterRestart = appInitConfig.GetAttribute("doAppInitAfterRestart");
             if (doAppInitAfterRestart == null || !Object.Equals(true, doAppInitAfterRestart.Value))
             {
-                ((ConfigurationElement)appInitConfig).SetAttributeValue("doAppInitAfterRestart", true);
+                appInitConfig.SetAttributeValue("doAppInitAfterRestart", true);
                 changed = true;
                 Log(String.Format("Set application:{0} applicationInitialization.doAppInitAfterRestart=true.", app.Path));
             }
 
             var existingInitPages = new Dictionary<string, ConfigurationElement>(StringComparer.OrdinalIgnoreCase);
-            var initializationCollection = ((ConfigurationElement)appInitConfig).GetCollection();
+            var initializationCollection = appInitConfig.GetCollection();
             var resetInitPages = false;
             if (warmupUrls != null && warmupUrls.Length > 0)
             {
@@ -507,9 +507,9 @@ Configure zero-downtime, always-warm website warmup using the approach in https:
                                     if (counters.TryGetValue(pKey, out counter))
                                     {
                                         float nextValue = counter.NextValue();
-                                        if (!Double.IsNaN((Double)nextValue))
+                                        if (!Double.IsNaN(nextValue))
                                         {
-                                            currentValue = (Double)nextValue;
+                                            currentValue = nextValue;
                                         }
                                     }
 
